@@ -8,6 +8,7 @@ using System.Management;
 using System.Reflection;
 using System.Windows.Forms;
 using ComDLL.Device;
+using DeviceParameters = ComDLL.Device.DeviceParameters;
 using log4net;
 using log4net.Config;
 using log4net.Layout;

@@ -169,10 +169,9 @@ namespace ComDLL.Device
             switch (mode)
             {
                 case OperationMode.NormalOperation:
-                    // ConnectionManager is notified before the new connection is created, while
-                    // the old ComConnection is still at hand.
-                    ConnectionManager.Instance.XModemFinished(this, comConnection);
+                    // The other managers on the port get the new normal-operation connection.
                     connection = new ComConnection(comConnection.PortName, 115200, System.IO.Ports.Parity.Even, 8, System.IO.Ports.StopBits.One);
+                    ConnectionManager.Instance.XModemFinished(this, (ComConnection)connection);
                     break;
 
                 case OperationMode.XModem:

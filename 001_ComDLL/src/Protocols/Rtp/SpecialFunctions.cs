@@ -1,11 +1,6 @@
 using System;
 namespace ComDLL.Protocols.Rtp {
     #region SpecialFunctions
-    /// <summary>
-    /// Values are exchanged as numbers, so their order must stay stable.
-    /// </summary>
-    public enum TransmissionType { CompoundString = 0, CompoundDefault = 1, Simple = 2 };
-    
 	/// <summary>
 	/// Command text templates sent over RTP. The {n} placeholders are meant to be filled with
 	/// String.Format.
