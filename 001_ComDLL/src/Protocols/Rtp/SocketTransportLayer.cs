@@ -98,8 +98,8 @@ namespace ComDLL.Protocols.Rtp
             } while ((retry || !finished) && timer != 0);
 
             // May return before an end marker arrives if the timer counted down to 0 while data
-            // was still coming in.
-            return result.ToString(); 
+            // was still coming in. Nothing received at all is a timeout.
+            return result.Length > 0 ? result.ToString() : null;
         }
 
         public bool Send(string command)
