@@ -22,7 +22,7 @@ namespace ComDLL.Tests
     public class JobTests
     {
         private const string FirstError = "{167776820,1733000000,\"Over, current\",3,1,-5,0,123456,7,0,1150}";
-        private const string ErrorList = "{" + FirstError + ",{184553745,1733003600,\"Clock {ahead}\",4,2,12,1,-7,8,1,1151}}";
+        private const string ErrorList = "{" + FirstError + ",{28036591,1733003600,\"Clock {ahead}\",4,2,12,1,-7,8,1,1151}}";
 
         [Fact]
         public void Links_TcpUssAndSharedSerialManagers_ReachTheDevice()
@@ -230,8 +230,10 @@ namespace ComDLL.Tests
                 DeviceError e = errors[0];
                 Assert.Equal(new object[] { 167776820u, 1733000000u, "Over, current", (byte)3, (ushort)1, -5, false, 123456L, 7u, (ushort)0, (ushort)1150 },
                     new object[] { e.ErrorCode, e.TimeStamp, e.ErrorName, e.DeviceStateBeforeError, e.ErrorLoggerId, e.ShortValue, e.IsExtendedError, e.LongValue, e.ProjectValue, e.StripState, e.ControlWord });
+                Assert.Equal(new object[] { 10, 0x1234u, "001234" }, new object[] { e.ErrorType, e.SimpleErrorCode, e.SimpleErrorCodeHex });
                 e = errors[1];
-                Assert.Equal(new object[] { 184553745u, "Clock {ahead}", true, -7L, (ushort)1151 }, new object[] { e.ErrorCode, e.ErrorName, e.IsExtendedError, e.LongValue, e.ControlWord });
+                Assert.Equal(new object[] { 28036591u, "Clock {ahead}", true, -7L, (ushort)1151 }, new object[] { e.ErrorCode, e.ErrorName, e.IsExtendedError, e.LongValue, e.ControlWord });
+                Assert.Equal(new object[] { 1, 0xABCDEFu }, new object[] { e.ErrorType, e.SimpleErrorCode });
                 Assert.Equal(167776820u, last.ErrorCode);
                 Assert.Equal(new[] { "DORBETEC.ERROR_GetLastErrors 2", "DORBETEC.ERROR_GetLastErrors 1" }, rig.Commands);
             }

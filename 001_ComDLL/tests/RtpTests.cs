@@ -67,13 +67,16 @@ namespace ComDLL.Tests
         [Fact]
         public void Rtp_CallSpecialFunctionArray_ParsesCompoundReply()
         {
-            using (Rig rig = Rig.Rtp(Rig.Answers("DORBETEC.META_GetStatuswortListe", "{{1,Ready},{2,Fault}}")))
+            using (Rig rig = Rig.Rtp(Rig.Answers("DORBETEC.META_GetStatuswortListe", "{{1,Ready},{-2,Fault}}", "Ints", "{-5,3}", "Floats", "{1.5,-2.25}")))
             {
-                object[] rows = rig.Open().RtpProtocol.CallSpecialFunctionArray("DORBETEC.META_GetStatuswortListe", new[] { typeof(int), typeof(string) });
+                RtpProtocol rtp = rig.Open().RtpProtocol;
+                object[] rows = rtp.CallSpecialFunctionArray("DORBETEC.META_GetStatuswortListe", new[] { typeof(int), typeof(string) });
 
                 Assert.Equal(2, rows.Length);
                 Assert.Equal(new object[] { 1, "Ready" }, (object[])rows[0]);
-                Assert.Equal(new object[] { 2, "Fault" }, (object[])rows[1]);
+                Assert.Equal(new object[] { -2, "Fault" }, (object[])rows[1]);
+                Assert.Equal(new object[] { -5, 3 }, rtp.CallSpecialFunctionArray("Ints", new[] { typeof(int) }));
+                Assert.Equal(new object[] { 1.5f, -2.25f }, rtp.CallSpecialFunctionArray("Floats", new[] { typeof(float) }));
             }
         }
     }

@@ -123,20 +123,18 @@ namespace ComDLL.Device
         {
             int errorType = 0;
 
-            // The hex text has no leading zeros, so its length depends on the value: 0x0A001234
-            // gives "a001234", with seven digits and not eight.
-            string hexErrorCode = System.Convert.ToString(errorCode, 16); //Transforma a hexadecimal de 32 bits
+            // The hex text is padded to eight digits: 0x0A001234 gives "0a001234".
+            string hexErrorCode = System.Convert.ToString(errorCode, 16).PadLeft(8, '0'); //Transforma a hexadecimal de 32 bits
 
             string hexErrorType = hexErrorCode;
 
             if (hexErrorCode.Length >= 2)
             {
-                // The first two hex digits are parsed as decimal text. "1f" fails the parse and
-                // gives 0. For code 0x12345678 the result is 12, not 0x12.
+                // The first two hex digits are parsed as hex. For code 0x12345678 the result is 0x12.
                 hexErrorType = hexErrorCode.Substring(0, 2);
             }
             // A failed parse leaves errorType at 0, and no exception is thrown.
-            int.TryParse(hexErrorType, out errorType);
+            int.TryParse(hexErrorType, System.Globalization.NumberStyles.HexNumber, null, out errorType);
 
             return errorType;
         }
@@ -149,12 +147,12 @@ namespace ComDLL.Device
         private uint ExtractSimpleErrorCode(uint errorCode)
         {
             uint simpleCode = 0;
-            string hexErrorCode = System.Convert.ToString(errorCode, 16);
+            string hexErrorCode = System.Convert.ToString(errorCode, 16).PadLeft(8, '0');
 
             if (hexErrorCode.Length > 2)
             {
                 // Everything after the first two hex digits is read back as hex. 0x12345678 gives
-                // 0x345678. A code with two hex digits or fewer gives 0.
+                // 0x345678.
                 simpleCode = System.Convert.ToUInt32(hexErrorCode.Substring(2, hexErrorCode.Length - 2), 16);
             }
 

@@ -34,8 +34,8 @@ namespace ComDLL.Protocols.Rtp
             string cleaned = Regex.Replace( Response, @"(^{)|(}$)", string.Empty );
 
             StringBuilder pattern = new StringBuilder();
-            // For types {int, string} the pattern is "([0-9]+),([^{},]+)", matched repeatedly, so
-            // each match is one compound value.
+            // For types {int, string} the pattern is "(-?[0-9]+(?:\\.[0-9]+)?),([^{},]+)", matched
+            // repeatedly, so each match is one compound value.
             for ( int i = 0; i < ResponseCompoundTypes.Length; i++ )
             {
                 if ( ResponseCompoundTypes[i] == typeof( string ) )
@@ -44,9 +44,9 @@ namespace ComDLL.Protocols.Rtp
                 }
                 else
                 {
-                    // Every non-string type is matched as unsigned digits only, so a sign or
-                    // decimal point splits or drops the value.
-                    pattern.Append( "([0-9]+)" );
+                    // Every non-string type is matched as a number with an optional leading minus
+                    // sign and an optional decimal part.
+                    pattern.Append( "(-?[0-9]+(?:\\.[0-9]+)?)" );
                 }
 
                 if ( !( i == ResponseCompoundTypes.Length - 1 ) )
