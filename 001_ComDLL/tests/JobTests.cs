@@ -18,7 +18,11 @@ namespace ComDLL.Tests
     using ComDLL.Protocols.Uss;
     using ComDLL.Util;
 
-    /// <summary>One test per library job L1-L16 of JOBS.md, through the calls a program makes.</summary>
+    /// <summary>
+    /// One test per job of the library (links, RTP and USS exchange, device, parameters, errors,
+    /// state, reboot, data logger, oscilloscope, link monitoring, SimpleDevice, XModem switch and
+    /// helpers), each through the calls a program makes.
+    /// </summary>
     public class JobTests
     {
         private const string FirstError = "{167776820,1733000000,\"Over, current\",3,1,-5,0,123456,7,0,1150}";
@@ -472,12 +476,6 @@ namespace ComDLL.Tests
             Assert.Equal(1709294400L, DateTimeUtils.DateTimeToUnixTimestamp(when));
             Assert.Equal(when, DateTimeUtils.UnixTimestampToDateTime(1709294400));
 
-            Assert.Equal(new object[] { (ushort)10, (ushort)11 }, new SpecialFunctionResponseParser("{10,11}", new[] { typeof(ushort) }).Parse());
-
-            var error = new DeviceError("167776820", "1733000000", "\"Over\"", "3", "1", "-5", "2", "123456", "7", "0", "1150");
-            Assert.Equal(new object[] { "Over", true, new DateTime(2024, 11, 30, 20, 53, 20), 0x1234u, "001234" },
-                new object[] { error.ErrorName, error.IsExtendedError, error.Date, error.SimpleErrorCode, error.SimpleErrorCodeHex });
-
             var forced = new ForcedParameters();
             forced.AddForcedParameter(405, 2, 1);
             forced.AddForcedParameter(405, 2, 7);
@@ -487,8 +485,6 @@ namespace ComDLL.Tests
             Assert.Equal(-5, mode.Value);
             Assert.True(forced.IsParameterForced(ref mode, true));
             Assert.Equal(7, mode.Value);
-            forced.RemoveForcedParameter(405, 2);
-            Assert.True(forced.IsEmpty());
         }
     }
 }

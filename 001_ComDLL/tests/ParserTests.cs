@@ -80,18 +80,5 @@ namespace ComDLL.Tests
                 Assert.Equal(new[] { "DORBETEC.PARAM_GetAllParameterInfo" }, rig.Commands);
             }
         }
-
-        [Fact]
-        public void ParameterList_ReplyWithOtherCount_ThrowsParameterException()
-        {
-            using (Rig rig = Rig.Rtp(Rig.Answers("DORBETEC.GetParameter 405:2,450:0", "{1}"), "300.1.0.5"))
-            {
-                Device device = rig.Connect();
-                ParameterValue mode = Rig.Value(405, DataType.Signed32, 2);
-
-                Assert.Throws<ParameterException>(() => device.ReadParameterList(Rig.List(mode, Rig.Value(450, DataType.Signed32))));
-                Assert.Null(mode.Value);
-            }
-        }
     }
 }

@@ -10,8 +10,8 @@ namespace ComDLL.Util
     public static class LogUtils
     {
         /// <summary>
-        /// Writes "[tag] message" to the logger at the named level ("debug", "info", "warn",
-        /// "error" or "fatal"). Any other name logs at debug.
+        /// Writes "[tag] message" to the logger at the named level ("info"). Any other name logs
+        /// at debug.
         /// </summary>
         public static void Log(ILog log, string level, string message, string tag)
         {
@@ -21,15 +21,6 @@ namespace ComDLL.Util
             {
                 case "info":
                     log.Info(line);
-                    break;
-                case "warn":
-                    log.Warn(line);
-                    break;
-                case "error":
-                    log.Error(line);
-                    break;
-                case "fatal":
-                    log.Fatal(line);
                     break;
                 default:
                     log.Debug(line);

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -11,8 +10,6 @@ namespace ComDLL.Device.DeviceErrors
     /// </summary>
     public class DeviceErrorParser
     {
-        private const int FIELD_COUNT = 11;
-
         /// <summary>
         /// Innermost braces; a quoted name may hold braces and commas.
         /// </summary>
@@ -34,11 +31,6 @@ namespace ComDLL.Device.DeviceErrors
                 }
 
                 List<string> f = SplitFields(match.Groups[1].Value);
-                if (f.Count != FIELD_COUNT)
-                {
-                    throw new FormatException(string.Format("Error entry has {0} fields instead of {1}: {2}", f.Count, FIELD_COUNT, match.Value));
-                }
-
                 errors.Add(new DeviceError(f[0], f[1], f[2], f[3], f[4], f[5], f[6], f[7], f[8], f[9], f[10]));
             }
 

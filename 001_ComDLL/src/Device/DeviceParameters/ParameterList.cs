@@ -46,11 +46,6 @@ namespace ComDLL.Device.DeviceParameters
         /// </summary>
         public void UpdateValues(object[] newValues)
         {
-            if (newValues.Length != values.Count)
-            {
-                throw new ParameterException(string.Format("Expected {0} values but received {1}.", values.Count, newValues.Length));
-            }
-
             for (int i = 0; i < values.Count; i++)
             {
                 values[i].Value = TypeUtils.ConvertFromString(Convert.ToString(newValues[i]).Trim(), values[i].Parameter.DataType);

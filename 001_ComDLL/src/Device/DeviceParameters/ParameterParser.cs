@@ -30,35 +30,25 @@ namespace ComDLL.Device.DeviceParameters
         {
             XElement root = answer.Root;
 
-            string name = GetValue(root, "name", pnu);
-            string text = GetValue(root, "text", pnu).Trim();
+            string name = root.Element("name").Value;
+            string text = root.Element("text").Value.Trim();
             string description = text.Length > 0 ? StringUtils.Base64Decode(text) : string.Empty;
             description = new Regex("\r\n$").Replace(description, string.Empty);
 
-            ushort arraySize = Convert.ToUInt16(GetValue(root, "arraysize", pnu));
-            DataType dataType = TypeUtils.FromInt(Convert.ToInt32(GetValue(root, "datatype", pnu)));
-            float decimalFactor = (float)Math.Pow(10, Convert.ToInt32(GetValue(root, "decimal", pnu)));
-            MeasurementUnit unit = (MeasurementUnit)Enum.Parse(typeof(MeasurementUnit), GetValue(root, "unit", pnu));
+            ushort arraySize = Convert.ToUInt16(root.Element("arraysize").Value);
+            DataType dataType = TypeUtils.FromInt(Convert.ToInt32(root.Element("datatype").Value));
+            float decimalFactor = (float)Math.Pow(10, Convert.ToInt32(root.Element("decimal").Value));
+            MeasurementUnit unit = (MeasurementUnit)Enum.Parse(typeof(MeasurementUnit), root.Element("unit").Value);
             ParameterBoundaries boundaries = new ParameterBoundaries(
-                Convert.ToDouble(GetValue(root, "min", pnu), CultureInfo.InvariantCulture),
-                Convert.ToDouble(GetValue(root, "max", pnu), CultureInfo.InvariantCulture));
+                Convert.ToDouble(root.Element("min").Value, CultureInfo.InvariantCulture),
+                Convert.ToDouble(root.Element("max").Value, CultureInfo.InvariantCulture));
 
-            int flags = Convert.ToInt32(GetValue(root, "flags", pnu));
-            bool isStorable = (Convert.ToInt32(GetValue(root, "rwc", pnu)) & 0x07) != 0;
+            int flags = Convert.ToInt32(root.Element("flags").Value);
+            bool isStorable = (Convert.ToInt32(root.Element("rwc").Value) & 0x07) != 0;
             ParameterFlags parameterFlags = new ParameterFlags(isStorable, (Location)((flags & 0xF0) >> 4),
                 (PasswordLevel)(flags & 0x0F), (flags & 0x100) != 0);
 
             return new DeviceParameter(pnu, name, description, arraySize, dataType, decimalFactor, boundaries, unit, parameterFlags);
-        }
-
-        private static string GetValue(XElement root, string element, ushort pnu)
-        {
-            XElement child = root.Element(element);
-            if (child == null)
-            {
-                throw new FormatException(string.Format("Parameter info of {0} has no <{1}> element.", pnu, element));
-            }
-            return child.Value;
         }
     }
 }
