@@ -126,15 +126,8 @@ namespace ComDLL.Device
             // The hex text is padded to eight digits: 0x0A001234 gives "0a001234".
             string hexErrorCode = System.Convert.ToString(errorCode, 16).PadLeft(8, '0'); //Transforma a hexadecimal de 32 bits
 
-            string hexErrorType = hexErrorCode;
-
-            if (hexErrorCode.Length >= 2)
-            {
-                // The first two hex digits are parsed as hex. For code 0x12345678 the result is 0x12.
-                hexErrorType = hexErrorCode.Substring(0, 2);
-            }
-            // A failed parse leaves errorType at 0, and no exception is thrown.
-            int.TryParse(hexErrorType, System.Globalization.NumberStyles.HexNumber, null, out errorType);
+            // The first two hex digits are parsed as hex. For code 0x12345678 the result is 0x12.
+            int.TryParse(hexErrorCode.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, null, out errorType);
 
             return errorType;
         }
@@ -146,17 +139,11 @@ namespace ComDLL.Device
         /// <returns></returns>
         private uint ExtractSimpleErrorCode(uint errorCode)
         {
-            uint simpleCode = 0;
             string hexErrorCode = System.Convert.ToString(errorCode, 16).PadLeft(8, '0');
 
-            if (hexErrorCode.Length > 2)
-            {
-                // Everything after the first two hex digits is read back as hex. 0x12345678 gives
-                // 0x345678.
-                simpleCode = System.Convert.ToUInt32(hexErrorCode.Substring(2, hexErrorCode.Length - 2), 16);
-            }
-
-            return simpleCode;
+            // Everything after the first two hex digits is read back as hex. 0x12345678 gives
+            // 0x345678.
+            return System.Convert.ToUInt32(hexErrorCode.Substring(2), 16);
         }
     }
 }
