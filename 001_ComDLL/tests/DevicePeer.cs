@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -151,6 +152,10 @@ namespace ComDLL.Tests
                 {
                     foreach (string chunk in chunks)
                     {
+                        if (chunk == Close)
+                        {
+                            return false;
+                        }
                         write(Cp1252.GetBytes(chunk));
                         Thread.Sleep(150);
                     }
@@ -501,6 +506,21 @@ namespace ComDLL.Tests
             return "<answer type=\"" + type + "\"><name>" + name + "</name><text>" + Base64(text) + "</text><arraysize>4</arraysize><datatype>"
                 + dataType + "</datatype><decimal>" + dec + "</decimal><unit>" + unit + "</unit><min>" + min + "</min><max>" + max
                 + "</max><flags>" + flags + "</flags><rwc>" + rwc + "</rwc></answer>";
+        }
+
+        /// <summary>Runs the body under the named culture, then gives the thread its own back.</summary>
+        public static void InCulture(string name, Action body)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                body();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         public static string Quote(string text)

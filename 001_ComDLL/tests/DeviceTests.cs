@@ -14,8 +14,9 @@ namespace ComDLL.Tests
     /// <summary>Device: failed connect, description cache, optimised list read, forced values, USS writes.</summary>
     public class DeviceTests
     {
+        /// <summary>No listener, or a version reply without its four fields.</summary>
         [Fact]
-        public void Device_ConnectWithoutListener_ReturnsFalse()
+        public void Device_ConnectWithoutListenerOrFourFieldVersion_ReturnsFalse()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -25,6 +26,11 @@ namespace ComDLL.Tests
 
             Assert.False(device.Connect());
             Assert.Equal(DeviceStatus.Disconnected, device.Status);
+            using (Rig rig = Rig.Rtp(null, "1.4"))
+            {
+                Assert.False(rig.Device.Connect());
+                Assert.Equal(DeviceStatus.Disconnected, rig.Device.Status);
+            }
         }
 
         [Fact]

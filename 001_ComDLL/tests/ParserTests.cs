@@ -37,6 +37,7 @@ namespace ComDLL.Tests
             }
         }
 
+        /// <summary>The limits keep their decimal points under a culture with a decimal comma.</summary>
         [Fact]
         public void Parameters_ReadParameterInfo_NotOk_FallsBackToAttributeCommands()
         {
@@ -47,22 +48,25 @@ namespace ComDLL.Tests
                 "DORBETEC.PARAM_GetName 405", "\"Mode\"",
                 "DORBETEC.PARAM_GetText 405", "<" + Rig.Base64("Kommunikationsmodus\r\n") + ">",
                 "DORBETEC.PARAM_GetArraySizeFor 405", "4",
-                "DORBETEC.PARAM_GetDatentypFor 405", "2052",
-                "DORBETEC.PARAM_GetMinMaxFor 405", "{0,10}",
+                "DORBETEC.PARAM_GetDatentypFor 405", "2056",
+                "DORBETEC.PARAM_GetMinMaxFor 405", "{0.5,1000.25}",
                 "DORBETEC.PARAM_GetEinheitFor 405", "4",
                 "DORBETEC.PARAM_GetFlagsFor 405", "289",
                 "DORBETEC.PARAM_GetRWCfor 405", "0"
             };
-            using (Rig rig = Rig.Rtp(Rig.Answers(answers)))
+            Rig.InCulture("de-DE", () =>
             {
-                DeviceParameter p = rig.Connect().Parameters.ReadParameterInfo(405);
+                using (Rig rig = Rig.Rtp(Rig.Answers(answers)))
+                {
+                    DeviceParameter p = rig.Connect().Parameters.ReadParameterInfo(405);
 
-                Assert.Equal(new object[] { "Mode", "Kommunikationsmodus", (ushort)4, DataType.Signed32, 0.1f, MeasurementUnit.Second, 0, 10 },
-                    new object[] { p.Name, p.Description, p.ArraySize, p.DataType, p.DecimalFactor, p.MeasurementUnit, p.Boundaries.LowerLimit, p.Boundaries.UpperLimit });
-                Assert.Equal(new object[] { PasswordLevel.User, Location.LT, true, false },
-                    new object[] { p.Flags.PasswordLevel, p.Flags.Location, p.Flags.IsOsciable, p.Flags.IsStorable });
-                Assert.Equal(answers.Where((a, i) => i % 2 == 0).OrderBy(c => c), rig.Commands.OrderBy(c => c));
-            }
+                    Assert.Equal(new object[] { "Mode", "Kommunikationsmodus", (ushort)4, DataType.Float32, 0.1f, MeasurementUnit.Second, 0.5f, 1000.25f },
+                        new object[] { p.Name, p.Description, p.ArraySize, p.DataType, p.DecimalFactor, p.MeasurementUnit, p.Boundaries.LowerLimit, p.Boundaries.UpperLimit });
+                    Assert.Equal(new object[] { PasswordLevel.User, Location.LT, true, false },
+                        new object[] { p.Flags.PasswordLevel, p.Flags.Location, p.Flags.IsOsciable, p.Flags.IsStorable });
+                    Assert.Equal(answers.Where((a, i) => i % 2 == 0).OrderBy(c => c), rig.Commands.OrderBy(c => c));
+                }
+            });
         }
 
         [Fact]

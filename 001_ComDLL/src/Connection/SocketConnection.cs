@@ -64,10 +64,18 @@ namespace ComDLL.Connection
                 socket.ReceiveTimeout = 30000;
             }
 
-            socket.Connect(
-                Host,
-                Port
-                );
+            try
+            {
+                socket.Connect(
+                    Host,
+                    Port
+                    );
+            }
+            catch (Exception)
+            {
+                socket.Close();
+                throw;
+            }
 
             // Set only after socket.Connect returns, so a failed connect leaves Connected false.
             connected = true;
@@ -123,11 +131,17 @@ namespace ComDLL.Connection
         {
             if (connected)
             {
-                // The flag is cleared before Shutdown, so even if Shutdown throws, a later
-                // Disconnect only logs a warning.
+                // The flag is cleared before Shutdown, so even if Shutdown throws, the socket is
+                // still closed and a later Disconnect only logs a warning.
                 connected = false;
-                socket.Shutdown(SocketShutdown.Both);
-                socket.Close();
+                try
+                {
+                    socket.Shutdown(SocketShutdown.Both);
+                }
+                finally
+                {
+                    socket.Close();
+                }
                 Log.InfoFormat("Successfully disconnected {0}:{1}", Host, Port);
 
             }

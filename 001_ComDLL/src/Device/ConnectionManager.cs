@@ -43,7 +43,7 @@ namespace ComDLL.Device
 		internal Dictionary<string, Dictionary<byte, IProtocolManager>> ComDevices = null;
 
 		private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-		private static ConnectionManager instance = null;
+		private static ConnectionManager instance = new ConnectionManager();
 		private readonly object mutex;
 
 		#endregion Properties
@@ -167,7 +167,11 @@ namespace ComDLL.Device
 		{
 			// Throws KeyNotFoundException if comPort is not a registered key. The source keeps the
 			// line, and every other manager on the port drops it.
-			var list = new List<IProtocolManager>(this.ComDevices[comPort].Values);
+			List<IProtocolManager> list;
+			lock (this.mutex)
+			{
+				list = new List<IProtocolManager>(this.ComDevices[comPort].Values);
+			}
 			list.Remove(source);
 
 			// The cast throws InvalidCastException for any IProtocolManager that is not a
@@ -186,7 +190,11 @@ namespace ComDLL.Device
 		internal void XModemFinished(IProtocolManager source, ComConnection connection)
 		{
 			// The line goes back to the managers that dropped it when the transfer started.
-			var list = new List<IProtocolManager>(this.ComDevices[connection.PortName].Values);
+			List<IProtocolManager> list;
+			lock (this.mutex)
+			{
+				list = new List<IProtocolManager>(this.ComDevices[connection.PortName].Values);
+			}
 			list.Remove(source);
 
 			foreach (ProtocolManager oldPm in list)

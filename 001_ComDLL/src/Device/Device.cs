@@ -251,8 +251,9 @@ namespace ComDLL.Device
                 }
             }
 
-            // IP/UDP OK -> now try harder
-            connected = ReadSrFirmwareVersion().Length > 0;
+            // IP/UDP OK -> now try harder; the version must have the four fields the cache file
+            // name is built from.
+            connected = ReadSrFirmwareVersion().Length > 0 && srFirmwareVersion.Length == 4;
 
             // check, if initial contact is made
             if (!connected)
@@ -383,9 +384,9 @@ namespace ComDLL.Device
                     if (Parameters.ParametersList.Count == pnuList.Length) return;
                     Log.Warn("GetParamNumbers: " + paramnumbers);
                     Log.Warn("The parameters count in the existing parameter file does not match the parameter count in the device (Count=" + pnuList.Length +"). Trying to re-read parameters from device.");
-                    // Clearing here means the path below starts from an empty list.
-                    Parameters.ParametersList.Clear();
                 }                
+                // Clearing here means the path below starts from an empty list.
+                Parameters.ParametersList.Clear();
             }                
 
             Log.Info("LoadParameterDescriptions from device");
@@ -923,7 +924,7 @@ namespace ComDLL.Device
                 }
                 if (xmlParametersChanged)
                 {
-                    SaveParameterDescriptions(Parameters.ParametersList, CacheFilePath, firmwareFileName);
+                    SaveParameterDescriptions(Parameters.ParametersList, CacheFilePath, firmwareFileName.Substring(CacheFilePath.Length + 1));
                 }
                 else
                 {

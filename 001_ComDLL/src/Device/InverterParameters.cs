@@ -1,6 +1,7 @@
 using log4net;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -212,8 +213,8 @@ namespace ComDLL.Device
             double minimum = 0, maximum = 0;
             try
             {
-                minimum = Convert.ToDouble(tokens[0]);
-                maximum = Convert.ToDouble(tokens[1]);
+                minimum = Convert.ToDouble(tokens[0], CultureInfo.InvariantCulture);
+                maximum = Convert.ToDouble(tokens[1], CultureInfo.InvariantCulture);
             }
             catch (Exception e)
             {

@@ -129,7 +129,7 @@ namespace ComDLL.Device
             {
                 // The device reports microseconds. 60 gives 0.00006 s. A reply that cannot be
                 // parsed keeps the default value.
-                minSamplingInterval = System.Convert.ToSingle(response) * 0.000001f; // Multiply value to get actual time
+                minSamplingInterval = System.Convert.ToSingle(response, CultureInfo.InvariantCulture) * 0.000001f; // Multiply value to get actual time
             }
             catch (FormatException )
             {
@@ -154,13 +154,14 @@ namespace ComDLL.Device
                 throw new OscilloscopeException("Unable to set oscilloscope trace configuration. Time after trigger is less than 0.");
             }
 
-            // InvariantCulture keeps '.' as the decimal separator. The N5 format rounds to five
-            // decimals and adds group separators for values of 1000 or more.
+            // InvariantCulture keeps '.' as the decimal separator. The F5 format rounds to five
+            // decimals and adds no group separators, which the device would read as argument
+            // separators.
             response = manager.RtpProtocol.SendRtpCommand(string.Format(
                 "DORBETEC.OSCI.SetZeit {0}, {1}, {2}",
-                sampleRate.ToString("N5", CultureInfo.InvariantCulture),
-                overallTime.ToString("N5", CultureInfo.InvariantCulture),
-                timeAfterTrigger.ToString("N5", CultureInfo.InvariantCulture)
+                sampleRate.ToString("F5", CultureInfo.InvariantCulture),
+                overallTime.ToString("F5", CultureInfo.InvariantCulture),
+                timeAfterTrigger.ToString("F5", CultureInfo.InvariantCulture)
             ));
             Log.InfoFormat(
                 "[Oscilloscope] SetTraceConfig({0},{1},{2}) successful.",
@@ -230,11 +231,11 @@ namespace ComDLL.Device
 
             if (!atLeastOne)
             {
+                // The channels were reallocated above, so the previous configuration is gone.
+                tracedParameters = null;
                 throw new UnusableParameterOscilloscopeException("No selected channels.", 0);
             }
 
-            // tracedParameters is replaced only after at least one channel has been installed, so
-            // a failed call keeps the previous configuration.
             tracedParameters = thisConfig;
         }
 

@@ -143,7 +143,7 @@ namespace ComDLL.Device.DeviceParameters
 		    Description = description;
 		    DecimalFactor = decimalFactor;
 			// If either limit prints as empty text, both limits are kept as given. Otherwise both
-			// are reparsed with the invariant culture into the data type's CLR type, for example
+			// are printed and reparsed with the invariant culture into the data type's CLR type, for example
 			// "1.5" becomes a float for a float type.
 			if ((string.IsNullOrEmpty(boundaries.LowerLimit.ToString())) || (string.IsNullOrEmpty(boundaries.UpperLimit.ToString())))
 			{
@@ -153,8 +153,8 @@ namespace ComDLL.Device.DeviceParameters
 			{
 				var type = TypeUtils.GetCorrespondingType(dataType);
 				Boundaries = new ParameterBoundaries(
-					Convert.ChangeType(boundaries.LowerLimit.ToString(), type, CultureInfo.InvariantCulture),
-					Convert.ChangeType(boundaries.UpperLimit.ToString(), type, CultureInfo.InvariantCulture));
+					Convert.ChangeType(Convert.ToString(boundaries.LowerLimit, CultureInfo.InvariantCulture), type, CultureInfo.InvariantCulture),
+					Convert.ChangeType(Convert.ToString(boundaries.UpperLimit, CultureInfo.InvariantCulture), type, CultureInfo.InvariantCulture));
 			}
 		}
         /// <summary>

@@ -198,9 +198,9 @@ namespace ComDLL.Protocols.Rtp
 
             Type type = typeof(T);
             
-            // Convert.ChangeType uses the current culture, so decimal replies depend on the thread
-            // culture.
-            return (T)Convert.ChangeType((object)response, typeof(T));
+            // The device sends decimal points, so the reply is converted with the invariant
+            // culture whatever the thread culture is.
+            return (T)Convert.ChangeType((object)response, typeof(T), CultureInfo.InvariantCulture);
         }
 
         public object[] CallSpecialFunctionArray(string specialFunction, Type[] responseCompoundTypes, params object[] specialFunctionParameters)

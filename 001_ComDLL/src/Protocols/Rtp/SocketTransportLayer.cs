@@ -95,11 +95,11 @@ namespace ComDLL.Protocols.Rtp
                     finished = true;
                 }
 
-            } while ((retry || !finished) && timer != 0);
+            } while (retry || !finished);
 
-            // May return before an end marker arrives if the timer counted down to 0 while data
-            // was still coming in. Nothing received at all is a timeout.
-            return result.Length > 0 ? result.ToString() : null;
+            // Only a reply that ends with its end marker gets here; after the tenth empty read the
+            // loop has already returned null.
+            return result.ToString();
         }
 
         public bool Send(string command)
@@ -125,7 +125,7 @@ namespace ComDLL.Protocols.Rtp
 
         /// <summary>
         /// Tries the 3-character head first, then its first 2 characters, which can only match the
-        /// Simple marker "\r\n".
+        /// Simple marker "\r\n". A head that matches neither is read as Simple.
         /// </summary>
         private TransmissionType DetectTransmissionType(string head)
         {
@@ -134,10 +134,8 @@ namespace ComDLL.Protocols.Rtp
             if (TransmissionData.BeginMarker.Values.Contains(head)) {
                 type = TransmissionData.BeginMarker.First(x => x.Value == head).Key;
             }
-            else {
-                // Recurses on a 2-char head; if that also fails to match, the next call's
-                // Substring(0, 2) succeeds again and the recursion never ends, so a reply not
-                // starting with "\r\n" ends in a StackOverflowException.
+            else if (head.Length > 2) {
+                // Recurses once on the 2-char head.
                 type = DetectTransmissionType(head.Substring(0, 2));
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Text;
 
@@ -70,7 +71,7 @@ namespace ComDLL.Protocols.Rtp
                     object[] tuple = new object[ResponseCompoundTypes.Length];
                     for ( int j = 0; j < ResponseCompoundTypes.Length; j++ )
                     {
-                        tuple[j] = Convert.ChangeType( matches[i].Groups[j + 1].Value, ResponseCompoundTypes[j] );
+                        tuple[j] = Convert.ChangeType( matches[i].Groups[j + 1].Value, ResponseCompoundTypes[j], CultureInfo.InvariantCulture );
                     }
 
                     result[i] = tuple;
@@ -80,7 +81,7 @@ namespace ComDLL.Protocols.Rtp
             {
                 for ( int i = 0; i < matches.Count; i++ )
                 {
-                    result[i] = Convert.ChangeType( matches[i].Groups[0].Value, ResponseCompoundTypes[0] );
+                    result[i] = Convert.ChangeType( matches[i].Groups[0].Value, ResponseCompoundTypes[0], CultureInfo.InvariantCulture );
                 }
             }
 

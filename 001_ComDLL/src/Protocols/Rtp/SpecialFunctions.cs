@@ -74,11 +74,7 @@ namespace ComDLL.Protocols.Rtp {
 			//Memory
 			public const string GLOBPPC_RAM_malloc = "DORBETEC.GLOBPPC_RAM_malloc {0}";
 
-			/// <summary>
-			/// This text is the same as GLOBPPC_RAM_malloc, so sending it performs the malloc
-			/// command.
-			/// </summary>
-			public const string GLOBPPC_RAM_write = "DORBETEC.GLOBPPC_RAM_malloc {0}";
+			public const string GLOBPPC_RAM_write = "DORBETEC.GLOBPPC_RAM_write {0}";
 
 			public const string GLOBPPC_RAM_free = "DORBETEC.GLOBPPC_RAM_free {0}";
 

@@ -206,8 +206,7 @@ namespace ComDLL.Protocols.Rtp
 
             send_string = send_string.Insert(1, ((char)sequence).ToString());
 
-            // Uses ASCII here, unlike Send's code page 1252, so non-ASCII characters are replaced.
-            byte[] data_to_send = Encoding.ASCII.GetBytes(send_string);
+            byte[] data_to_send = Encoding.GetEncoding(1252).GetBytes(send_string);
             UssTelegram t = new UssTelegram(this.UssAddress, data_to_send);
             t.SpecialFlags = UssAddressFlags.Special;
             // The reply is discarded.
