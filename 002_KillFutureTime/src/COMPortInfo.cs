@@ -75,9 +75,10 @@ namespace KillFutureTime
                     new ObjectQuery("SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
                 using (ManagementObjectSearcher comPortSearcher =
                     new ManagementObjectSearcher(connectionScope, objectQuery))
+                using (ManagementObjectCollection comPorts = comPortSearcher.Get())
                 {
                     string caption = null;
-                    foreach (ManagementObject obj in comPortSearcher.Get())
+                    foreach (ManagementObject obj in comPorts)
                     {
                         if (obj != null)
                         {
@@ -96,6 +97,7 @@ namespace KillFutureTime
                                     comPortInfoList.Add(ci);
                                 }
                             }
+                            obj.Dispose();
                         }
                     }
                 }

@@ -119,42 +119,49 @@ namespace KillFutureTime
                 // 30 * 60 * 1000 = 1,800,000 ms, which leaves room for the long command below.
                 protocolManager.Connection.SetReceiveTimeout(30 * 60 * 1000); //30Minutes
                 device.SetPassword(72555);
-                // 405 and 450 are written to 0 before the command. Afterwards 450 is written to 1
-                // and 405 to 3. These are fixed values, not values read back earlier.
+                // 405 and 450 are written to 0 before the command. Afterwards, also when a step
+                // in between fails, 450 is written to 1 and 405 to 3. These are fixed values, not
+                // values read back earlier.
                 var par405 = device.Parameters.CreateParameterValue(405, 2);
                 var par450 = device.Parameters.CreateParameterValue(450, 0);
                 var par473 = device.Parameters.CreateParameterValue(473, 0);
 
                 (par405 as DeviceParameters.SimpleParameterValue).Value = 0;
                 device.WriteParameterValue(par405, 12000);
-                (par450 as DeviceParameters.SimpleParameterValue).Value = 0;
-                device.WriteParameterValue(par450, 12000);
-
-                device.ReadParameterValue(par473);
-                // 473 is written after the command only when it read 3 here.
-                bool set473 = false;
-                if (Convert.ToInt32((par473 as DeviceParameters.SimpleParameterValue).Value) == 3)
+                string response;
+                try
                 {
-                    set473 = true;
-                    (par473 as DeviceParameters.SimpleParameterValue).Value = 0;
+                    (par450 as DeviceParameters.SimpleParameterValue).Value = 0;
+                    device.WriteParameterValue(par450, 12000);
+
+                    device.ReadParameterValue(par473);
+                    // 473 is written after the command only when it read 3 here.
+                    bool set473 = false;
+                    if (Convert.ToInt32((par473 as DeviceParameters.SimpleParameterValue).Value) == 3)
+                    {
+                        set473 = true;
+                        (par473 as DeviceParameters.SimpleParameterValue).Value = 0;
+                    }
+
+                    Log.InfoFormat("Start: DORBETEC.GLOBPPC_KillAllFutureTimes");
+                    // The reply text is logged and shown to the user on success.
+                    response = protocolManager.RtpProtocol.SendRtpCommand("DORBETEC.GLOBPPC_KillAllFutureTimes", 10000000);
+                    Log.InfoFormat("Finish: DORBETEC.GLOBPPC_KillAllFutureTimes: " + response);
+
+                    if (set473)
+                    {
+                        (par473 as DeviceParameters.SimpleParameterValue).Value = 1;
+                        device.WriteParameterValue(par473, 12000);
+                    }
                 }
-
-                Log.InfoFormat("Start: DORBETEC.GLOBPPC_KillAllFutureTimes");
-                // The reply text is logged and shown to the user on success.
-                string response = protocolManager.RtpProtocol.SendRtpCommand("DORBETEC.GLOBPPC_KillAllFutureTimes", 10000000);
-                Log.InfoFormat("Finish: DORBETEC.GLOBPPC_KillAllFutureTimes: " + response);
-
-                if (set473)
+                finally
                 {
-                    (par473 as DeviceParameters.SimpleParameterValue).Value = 1;
-                    device.WriteParameterValue(par473, 12000);
+                    (par450 as DeviceParameters.SimpleParameterValue).Value = 1;
+                    device.WriteParameterValue(par450, 12000);
+
+                    (par405 as DeviceParameters.SimpleParameterValue).Value = 3;
+                    device.WriteParameterValue(par405, 12000);
                 }
-
-                (par450 as DeviceParameters.SimpleParameterValue).Value = 1;
-                device.WriteParameterValue(par450, 12000);
-
-                (par405 as DeviceParameters.SimpleParameterValue).Value = 3;
-                device.WriteParameterValue(par405, 12000);
 
                 bool disconnectSuccess = device.Disconnect();
                 Log.Info("Disconnect: " + disconnectSuccess);
@@ -164,6 +171,7 @@ namespace KillFutureTime
             {
                 logExceptionStack(ex);
                 MessageBox.Show(ex.Message);
+                device.Disconnect();
             }
             finally
             {
