@@ -32,10 +32,6 @@ namespace ComDLL.Device
 		{
 			get
 			{
-				if (instance == null)
-				{
-					instance = new ConnectionManager();
-				}
 				return instance;
 			}
 		}
@@ -43,7 +39,7 @@ namespace ComDLL.Device
 		internal Dictionary<string, Dictionary<byte, IProtocolManager>> ComDevices = null;
 
 		private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-		private static ConnectionManager instance = new ConnectionManager();
+		private static readonly ConnectionManager instance = new ConnectionManager();
 		private readonly object mutex;
 
 		#endregion Properties

@@ -143,8 +143,8 @@ namespace ComDLL.Device.DeviceParameters
 		    Description = description;
 		    DecimalFactor = decimalFactor;
 			// If either limit prints as empty text, both limits are kept as given. Otherwise both
-			// are printed and reparsed with the invariant culture into the data type's CLR type, for example
-			// "1.5" becomes a float for a float type.
+			// are printed and reparsed with the invariant culture into the data type's CLR type,
+			// for example "1.5" becomes a float for a float type.
 			if ((string.IsNullOrEmpty(boundaries.LowerLimit.ToString())) || (string.IsNullOrEmpty(boundaries.UpperLimit.ToString())))
 			{
 			    Boundaries = boundaries;
