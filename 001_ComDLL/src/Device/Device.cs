@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 namespace ComDLL.Device
 {
-    using ResultType = System.UInt16;
 
     using System;
     using System.IO;
@@ -364,7 +363,7 @@ namespace ComDLL.Device
         {
             // The list is replaced before anything else, so descriptions from an earlier
             // connection never survive a reload.
-            Parameters.ParametersList = new SortedDictionary<ResultType, DeviceParameter>();
+            Parameters.ParametersList = new SortedDictionary<ushort, DeviceParameter>();
             if (File.Exists(firmwareFileName))
             {  
                 Log.Info("LoadParameterDescriptions from file:" + firmwareFileName);
@@ -428,7 +427,7 @@ namespace ComDLL.Device
                         ushort arraySize = Convert.ToUInt16(element.Element("ArraySize").Value);
                         DataType dataType =
                             (DataType) Enum.Parse(typeof (DataType), element.Element("DataType").Value);
-                        int decimalFormat = Convert.ToInt32(element.Element("DecimalFactor").Value);
+                        int decimalFactorLevel = Convert.ToInt32(element.Element("DecimalFactor").Value);
 
                         // Boundaries stay as the strings written by SaveParameterDescriptions; no
                         // conversion to the parameter's data type happens here.
@@ -451,7 +450,7 @@ namespace ComDLL.Device
 
                         DeviceParameter devicePar = new DeviceParameter(pnu, name, description, arraySize,
                                                                            dataType,
-                                                                           decimalFormat, boundaries, measurementUnit,
+                                                                           decimalFactorLevel, boundaries, measurementUnit,
                                                                            parameterFlags);
 
                         // Assigning through the indexer means a PNU that appears twice in the file
@@ -647,7 +646,7 @@ namespace ComDLL.Device
             Log.Info(DateTime.Now.ToLongTimeString() + @":Rebooting Finished");
         }
 
-        public void SaveParameterDescriptions(SortedDictionary<ResultType, DeviceParameter> paramDescriptions, string dir, string fileName)
+        public void SaveParameterDescriptions(SortedDictionary<ushort, DeviceParameter> paramDescriptions, string dir, string fileName)
         {
             // Element names here must match those read in LoadXmlDescriptions. Enums are written
             // by name and booleans as "true"/"false", which Enum.Parse and Convert.ToBoolean read
@@ -657,21 +656,21 @@ namespace ComDLL.Device
                 new XComment("List of parameter descriptions(DeviceParameter class)"),
                 new XElement("ParameterDescriptions",
                              paramDescriptions.Values.Select(
-                                 xlist =>
+                                 parameter =>
                                  new XElement("DeviceParameter",
-                                              new XElement("PNU", xlist.ParameterNumber),
-                                              new XElement("ArraySize", xlist.ArraySize),
-                                              new XElement("DataType", xlist.DataType),
-                                              new XElement("DecimalFactor", xlist.DecimalFactorLevel),
-                                              new XElement("MeasurementUnit", xlist.MeasurementUnit),
-                                              new XElement("LowerBoundary", xlist.Boundaries.LowerLimit),
-                                              new XElement("UpperBoundary", xlist.Boundaries.UpperLimit),
-                                              new XElement("PasswordLevel", xlist.Flags.PasswordLevel),
-                                              new XElement("Location", xlist.Flags.Location),
-                                              new XElement("OsciAble", xlist.Flags.IsOsciable),
-                                              new XElement("StoreAble", xlist.Flags.IsStorable),
-                                              new XElement("Name", xlist.Name),
-                                              new XElement("Description", xlist.Description)
+                                              new XElement("PNU", parameter.ParameterNumber),
+                                              new XElement("ArraySize", parameter.ArraySize),
+                                              new XElement("DataType", parameter.DataType),
+                                              new XElement("DecimalFactor", parameter.DecimalFactorLevel),
+                                              new XElement("MeasurementUnit", parameter.MeasurementUnit),
+                                              new XElement("LowerBoundary", parameter.Boundaries.LowerLimit),
+                                              new XElement("UpperBoundary", parameter.Boundaries.UpperLimit),
+                                              new XElement("PasswordLevel", parameter.Flags.PasswordLevel),
+                                              new XElement("Location", parameter.Flags.Location),
+                                              new XElement("OsciAble", parameter.Flags.IsOsciable),
+                                              new XElement("StoreAble", parameter.Flags.IsStorable),
+                                              new XElement("Name", parameter.Name),
+                                              new XElement("Description", parameter.Description)
                                      ))
                     ));
          

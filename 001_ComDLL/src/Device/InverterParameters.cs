@@ -287,8 +287,8 @@ namespace ComDLL.Device
 
         public ParameterFlags GetFlags(ushort pnu)
         {
-            string response1 = string.Empty;
-            string response2 = string.Empty;
+            string rwcResponse = string.Empty;
+            string flagsResponse = string.Empty;
             bool isStorable = false;
             Location location = Location.None;
             PasswordLevel pwdLevel = PasswordLevel.All;
@@ -296,8 +296,8 @@ namespace ComDLL.Device
 
             try
             {
-                response2 = manager.RtpProtocol.SendRtpCommand(string.Format("DORBETEC.PARAM_GetFlagsFor {0}", pnu));
-                int flags = Convert.ToInt32(response2);
+                flagsResponse = manager.RtpProtocol.SendRtpCommand(string.Format("DORBETEC.PARAM_GetFlagsFor {0}", pnu));
+                int flags = Convert.ToInt32(flagsResponse);
 
                 // Bits 4 to 7 hold the location, bits 0 to 3 the password level, and bit 8 the
                 // oscilloscope flag. 0x125 gives location 2, level 5 and osciable.
@@ -315,19 +315,19 @@ namespace ComDLL.Device
             catch (Exception e)
             {
                 Log.Warn("Cannot get flags", e);
-                throw new FormatException(string.Format("Invalid flags string format in parameter {0}: {1}", pnu, response2));
+                throw new FormatException(string.Format("Invalid flags string format in parameter {0}: {1}", pnu, flagsResponse));
             }
 
             try
             {
-                response1 = manager.RtpProtocol.SendRtpCommand(string.Format("DORBETEC.PARAM_GetRWCfor {0}", pnu));
+                rwcResponse = manager.RtpProtocol.SendRtpCommand(string.Format("DORBETEC.PARAM_GetRWCfor {0}", pnu));
                 // Any of the three low RWC bits being set marks the parameter as storable.
-                isStorable = (Convert.ToInt32(response1) & 0x07) != 0;
+                isStorable = (Convert.ToInt32(rwcResponse) & 0x07) != 0;
             }
             catch (Exception e)
             {
                 Log.Warn("Cannot get storable.", e);
-                throw new FormatException(string.Format("Invalid RWC string format in parameter {0}: {1}", pnu, response1));
+                throw new FormatException(string.Format("Invalid RWC string format in parameter {0}: {1}", pnu, rwcResponse));
             }
 
             return new ParameterFlags(isStorable, location, pwdLevel, isOsciable);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using L = log4net.LogManager;
 using log4net;
 using ComDLL.Device.DeviceParameters;
 
@@ -15,7 +14,7 @@ namespace ComDLL.Device
     /// </summary>
     public class Oscilloscope : IOscilloscope
     {
-        private static readonly ILog Log = L.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         private ParameterList tracedParameters;
         private readonly IProtocolManager manager;

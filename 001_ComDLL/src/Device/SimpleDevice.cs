@@ -139,13 +139,13 @@ namespace ComDLL.Device
         /// <returns>Connection status</returns>
         public ConnectedStatus GetStatus()
         {
-            ConnectedStatus status;
+            ConnectedStatus connectedStatus;
             // Parameter 501, index 0 holds the status word. It is cast to ConnectedStatus without
             // a range check, so an undefined value logs an empty name.
             uint resp = protocolManager.UssProtocol.RequestPWEArray(501, 0);
-            status = (ConnectedStatus)resp;
-            Log.InfoFormat("[SimpleDevice] Status: {0} - {1}", status, Enum.GetName(typeof(ConnectedStatus), status));
-            return status;
+            connectedStatus = (ConnectedStatus)resp;
+            Log.InfoFormat("[SimpleDevice] Status: {0} - {1}", connectedStatus, Enum.GetName(typeof(ConnectedStatus), connectedStatus));
+            return connectedStatus;
         }
 
         /// <summary>

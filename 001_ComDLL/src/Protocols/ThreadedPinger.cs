@@ -42,10 +42,10 @@ namespace ComDLL.Protocols
                 // Events fire only on a real transition, never for a repeated value.
                 if (value != connectionStatus)
                 {
-                    bool tmp = connectionStatus;
+                    bool oldStatus = connectionStatus;
                     connectionStatus = value;
 
-                    ConnectionStatusChanged(tmp, connectionStatus);
+                    ConnectionStatusChanged(oldStatus, connectionStatus);
                 }
             }
 

@@ -89,10 +89,10 @@ namespace ComDLL.Util
         /// Returns null for an unlisted DataType. Callers passing it on to UIntToType or TypeToUInt
         /// then hit type.Name on null.
         /// </summary>
-        public static Type GetCorrespondingType(DataType d)
+        public static Type GetCorrespondingType(DataType dataType)
         {
             Type conversionType = null;
-            switch (d)
+            switch (dataType)
             {
                 case DataType.Bit:
                 case DataType.Unsigned8:

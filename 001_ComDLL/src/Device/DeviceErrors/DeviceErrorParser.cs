@@ -30,8 +30,8 @@ namespace ComDLL.Device.DeviceErrors
                     continue;
                 }
 
-                List<string> f = SplitFields(match.Groups[1].Value);
-                errors.Add(new DeviceError(f[0], f[1], f[2], f[3], f[4], f[5], f[6], f[7], f[8], f[9], f[10]));
+                List<string> fields = SplitFields(match.Groups[1].Value);
+                errors.Add(new DeviceError(fields[0], fields[1], fields[2], fields[3], fields[4], fields[5], fields[6], fields[7], fields[8], fields[9], fields[10]));
             }
 
             return errors;

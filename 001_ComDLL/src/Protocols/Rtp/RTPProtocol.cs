@@ -178,18 +178,18 @@ namespace ComDLL.Protocols.Rtp
         public T CallSpecialFunction<T>(string functionName, params object[] parameters)
         {
             
-            String responseString = null;
+            String command = null;
 
 
             if (parameters.Count() == 0)
             {
-                responseString = functionName;
+                command = functionName;
             }
             else {
-                responseString = string.Format(functionName, parameters);
+                command = string.Format(functionName, parameters);
             }
 
-            var response = this.SendRtpCommand(responseString);
+            var response = this.SendRtpCommand(command);
 
             // Only one leading and one trailing quote are stripped, so "\"12\"" becomes 12 before
             // the type conversion.
@@ -206,9 +206,9 @@ namespace ComDLL.Protocols.Rtp
         public object[] CallSpecialFunctionArray(string specialFunction, Type[] responseCompoundTypes, params object[] specialFunctionParameters)
         {
             string responseString = this.CallSpecialFunction<string>(specialFunction, specialFunctionParameters);
-            SpecialFunctionResponseParser fParser = new SpecialFunctionResponseParser(responseString, responseCompoundTypes);
+            SpecialFunctionResponseParser parser = new SpecialFunctionResponseParser(responseString, responseCompoundTypes);
 
-            return fParser.Parse();
+            return parser.Parse();
         }
 
         /// <summary>

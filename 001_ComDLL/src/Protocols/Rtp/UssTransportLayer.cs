@@ -87,9 +87,9 @@ namespace ComDLL.Protocols.Rtp
             for (byte i = 0; i < parts; i++)
             {
                 int index = i * 244;
-                int part_count = (i == parts - 1) ? command.Length - index : 244;
+                int part_length = (i == parts - 1) ? command.Length - index : 244;
 
-                string data_part = command.Substring(index, part_count);
+                string data_part = command.Substring(index, part_length);
                 string send_string = data_part.Insert(0, ((char)TYP).ToString());
 
                 // The low 4 bits hold the fragment number modulo 16; FIRST and LAST are ORed over
@@ -117,9 +117,9 @@ namespace ComDLL.Protocols.Rtp
                 while (process && counter > 0)
                 {
                     byte[] data_to_send = Encoding.GetEncoding(1252).GetBytes(send_string);
-                    UssTelegram t = new UssTelegram(this.UssAddress, data_to_send);
-                    t.SpecialFlags = UssAddressFlags.Special;
-                    UssTelegram reply = connection.SendTaskAndReceiveReply(t, true, false);
+                    UssTelegram telegram = new UssTelegram(this.UssAddress, data_to_send);
+                    telegram.SpecialFlags = UssAddressFlags.Special;
+                    UssTelegram reply = connection.SendTaskAndReceiveReply(telegram, true, false);
                     if (reply != null)
                     {
                         byte[] data = reply.NetDataBytes;
@@ -207,10 +207,10 @@ namespace ComDLL.Protocols.Rtp
             send_string = send_string.Insert(1, ((char)sequence).ToString());
 
             byte[] data_to_send = Encoding.GetEncoding(1252).GetBytes(send_string);
-            UssTelegram t = new UssTelegram(this.UssAddress, data_to_send);
-            t.SpecialFlags = UssAddressFlags.Special;
+            UssTelegram telegram = new UssTelegram(this.UssAddress, data_to_send);
+            telegram.SpecialFlags = UssAddressFlags.Special;
             // The reply is discarded.
-            UssTelegram reply = connection.SendTaskAndReceiveReply(t, true, false);
+            UssTelegram reply = connection.SendTaskAndReceiveReply(telegram, true, false);
         }
 
         /// <summary>
