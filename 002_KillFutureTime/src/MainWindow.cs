@@ -8,7 +8,6 @@ using System.Management;
 using System.Reflection;
 using System.Windows.Forms;
 using ComDLL.Device;
-using DeviceParameters = ComDLL.Device.DeviceParameters;
 using log4net;
 using log4net.Config;
 using log4net.Layout;
@@ -126,21 +125,21 @@ namespace KillFutureTime
                 var par450 = device.Parameters.CreateParameterValue(450, 0);
                 var par473 = device.Parameters.CreateParameterValue(473, 0);
 
-                (par405 as DeviceParameters.SimpleParameterValue).Value = 0;
+                par405.Value = 0;
                 device.WriteParameterValue(par405, 12000);
                 string response;
                 try
                 {
-                    (par450 as DeviceParameters.SimpleParameterValue).Value = 0;
+                    par450.Value = 0;
                     device.WriteParameterValue(par450, 12000);
 
                     device.ReadParameterValue(par473);
                     // 473 is written after the command only when it read 3 here.
                     bool set473 = false;
-                    if (Convert.ToInt32((par473 as DeviceParameters.SimpleParameterValue).Value) == 3)
+                    if (Convert.ToInt32(par473.Value) == 3)
                     {
                         set473 = true;
-                        (par473 as DeviceParameters.SimpleParameterValue).Value = 0;
+                        par473.Value = 0;
                     }
 
                     Log.InfoFormat("Start: DORBETEC.GLOBPPC_KillAllFutureTimes");
@@ -150,16 +149,16 @@ namespace KillFutureTime
 
                     if (set473)
                     {
-                        (par473 as DeviceParameters.SimpleParameterValue).Value = 1;
+                        par473.Value = 1;
                         device.WriteParameterValue(par473, 12000);
                     }
                 }
                 finally
                 {
-                    (par450 as DeviceParameters.SimpleParameterValue).Value = 1;
+                    par450.Value = 1;
                     device.WriteParameterValue(par450, 12000);
 
-                    (par405 as DeviceParameters.SimpleParameterValue).Value = 3;
+                    par405.Value = 3;
                     device.WriteParameterValue(par405, 12000);
                 }
 

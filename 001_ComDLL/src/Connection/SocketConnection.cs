@@ -90,9 +90,7 @@ namespace ComDLL.Connection
         /// </summary>
         public int Receive(byte[] buffer, int index, int maxRetries)
         {
-            int receivedBytes = -1;
-
-            receivedBytes = socket.Receive(buffer, index, (buffer.Length - index), SocketFlags.None);
+            int receivedBytes = socket.Receive(buffer, index, (buffer.Length - index), SocketFlags.None);
 
             // The logged range starts at 0 rather than index, so bytes already in front of index
             // appear in the log as well.

@@ -335,14 +335,10 @@ namespace ComDLL.Device
 
         public List<DeviceError> GetLastErrors(int numberOfErrors)
         {
-            List<DeviceError> deviceErrors = null;
-
             string errorData =
                 ProtocolManager.RtpProtocol.SendRtpCommand(string.Format("DORBETEC.ERROR_GetLastErrors {0}", numberOfErrors));
 
-            deviceErrors = new DeviceErrorParser().GetErrorsListFromStringData(errorData);
-
-            return deviceErrors;
+            return new DeviceErrorParser().GetErrorsListFromStringData(errorData);
         }
 
         /// <summary>
@@ -351,9 +347,7 @@ namespace ComDLL.Device
         /// <returns></returns>
         public ConnectedStatus GetStatus()
         {
-            ConnectedStatus statusConnected = ConnectedStatus.Indetermined;
-            statusConnected = generalFunctions.GetStatus();
-            return statusConnected;
+            return generalFunctions.GetStatus();
         }
 
         /// <summary>
@@ -413,7 +407,6 @@ namespace ComDLL.Device
                     List<XElement> elements =
                         XElement.Load(firmwareFileName)
                             .Elements("DeviceParameter")
-                            .Select(c => c)
                             .ToList();
 
                     foreach (XElement element in elements)
@@ -481,7 +474,7 @@ namespace ComDLL.Device
                 for (int i = 0; i < pvList.Count(); i++)
                 {
                     ParameterValue p = pvList[i];
-                    bool isForced = ForcedParameterList.IsParameterForced(ref p, true);
+                    ForcedParameterList.IsParameterForced(ref p, true);
                 }
             }
         }
@@ -539,7 +532,6 @@ namespace ComDLL.Device
             do
             {
                 Thread.Sleep(1000);
-                firmVersion = string.Empty;
                 firmVersion = ProtocolManager.RtpProtocol.SendRtpCommand("DORBETEC.GetFirmwareVersion");
                 firmVersion = firmVersion.Trim(new char[] { '"', '{', '}' });
                 // srFirmwareVersion is updated on every attempt. After the loop it holds the split
@@ -850,7 +842,7 @@ namespace ComDLL.Device
                 ushort pnu = Convert.ToUInt16(oneParam.Element("usspnu").Value);
 
                 // use parameter info up to aswer item only (ignore value subnode in this context)
-                XDocument xOneParam = new XDocument(new object[] { oneParam.Element("answer") });
+                XDocument xOneParam = new XDocument(oneParam.Element("answer"));
 
                 DeviceParameter deviceParameter = parameterParser.GetDeviceParameterFromXmlData(pnu, xOneParam);
 

@@ -89,9 +89,7 @@ namespace ComDLL.Device
         /// <returns>The ParameterValue object associated with the parameter.</returns>
         public ParameterValue CreateParameterValue(ushort pnu, ushort index)
         {
-            ParameterValue value = new ParameterValue(ReadParameterInfo(pnu), index);
-
-            return value;
+            return new ParameterValue(ReadParameterInfo(pnu), index);
         }
         public DeviceParameter ReadParameterInfo(ushort pnu)
         {
@@ -161,9 +159,7 @@ namespace ComDLL.Device
         public string GetName(ushort pnu)
         {
             // Every quote character is removed from the name, not just the ones wrapping it.
-            string response = manager.RtpProtocol.SendRtpCommand(string.Format("DORBETEC.PARAM_GetName {0}", pnu)).Replace("\"", string.Empty);
-
-            return response;
+            return manager.RtpProtocol.SendRtpCommand(string.Format("DORBETEC.PARAM_GetName {0}", pnu)).Replace("\"", string.Empty);
         }
 
         public DataType GetDataType(ushort pnu)

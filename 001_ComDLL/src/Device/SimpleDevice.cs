@@ -139,11 +139,9 @@ namespace ComDLL.Device
         /// <returns>Connection status</returns>
         public ConnectedStatus GetStatus()
         {
-            ConnectedStatus connectedStatus;
             // Parameter 501, index 0 holds the status word. It is cast to ConnectedStatus without
             // a range check, so an undefined value logs an empty name.
-            uint resp = protocolManager.UssProtocol.RequestPWEArray(501, 0);
-            connectedStatus = (ConnectedStatus)resp;
+            ConnectedStatus connectedStatus = (ConnectedStatus)protocolManager.UssProtocol.RequestPWEArray(501, 0);
             Log.InfoFormat("[SimpleDevice] Status: {0} - {1}", connectedStatus, Enum.GetName(typeof(ConnectedStatus), connectedStatus));
             return connectedStatus;
         }
@@ -209,7 +207,7 @@ namespace ComDLL.Device
                 {
                     // In 16-bit mode Convert.ToUInt16 throws OverflowException for values above
                     // 65535, for example 70000.
-                    newValue = Convert.ToUInt32(protocolManager.UssProtocol.ChangePWEArrayWord(parameterNumber, index, Convert.ToUInt16(value), ref pzd));
+                    newValue = protocolManager.UssProtocol.ChangePWEArrayWord(parameterNumber, index, Convert.ToUInt16(value), ref pzd);
                 }
 
                 Log.InfoFormat("[SimpleDevice] WriteParameterValue({0},{1},{2})={3}", parameterNumber, index, value, newValue);

@@ -171,7 +171,7 @@ namespace ComDLL.Device.DeviceParameters
 		/// <param name="measurementUnit"></param>
 		/// <param name="flags"></param>
 		public DeviceParameter(UInt16 parameterNumber, string name, string description, UInt16 arraySize, DataType dataType, int decimalFactorLevel, ParameterBoundaries boundaries, MeasurementUnit measurementUnit, ParameterFlags flags)
-            :this(parameterNumber,name,description,arraySize,dataType,(float)Math.Pow(10d,(double)decimalFactorLevel),boundaries,measurementUnit,flags)
+            :this(parameterNumber,name,description,arraySize,dataType,(float)Math.Pow(10d,decimalFactorLevel),boundaries,measurementUnit,flags)
 		{
 			
 		}

@@ -151,7 +151,7 @@ namespace ComDLL.Device.GeneralFunctions
             }
 
             // The reply is not evaluated, so a write is never confirmed here.
-            string response = protocolManager.RtpProtocol.SendRtpCommand(
+            protocolManager.RtpProtocol.SendRtpCommand(
                         string.Format("DORBETEC.SetParameter {0}, {1}, {2}", pnu, p.Index, (valueString != string.Empty)? valueString :p.Value ), timeout
             );
         }

@@ -142,15 +142,13 @@ namespace ComDLL.Device.GeneralFunctions
             }
             else
             {
-                uint value = 0;
-
                 if (p.Parameter.DataType == DataType.NotSet)
                 {
                     throw new ParameterException("Unable to write parameter value: Data type not set.");
                 }
 
                 var type = TypeUtils.GetCorrespondingType(p.Parameter.DataType);
-                value = TypeUtils.TypeToUInt(p.Value, type);
+                uint value = TypeUtils.TypeToUInt(p.Value, type);
 
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
@@ -165,8 +163,7 @@ namespace ComDLL.Device.GeneralFunctions
                                     p.Index,
                                     value);
 
-                    object objResponse = null;
-                    objResponse = TypeUtils.UIntToType(response, type);
+                    object objResponse = TypeUtils.UIntToType(response, type);
 
                     Log.DebugFormat("[USS] WriteParameter({0},{1}). Response: {2}.", p.Parameter.ParameterNumber, p.Index, objResponse);
                     if (objResponse.Equals(p.Value))
@@ -186,21 +183,18 @@ namespace ComDLL.Device.GeneralFunctions
         /// <param name="p">ParameterValue which will be written</param>
         public void WriteParameterValueWithoutConfirmation(ParameterValue p)
         {
-            uint value = 0;
-
             if (p.Parameter.DataType == DataType.NotSet)
             {
                 throw new ParameterException("Unable to write parameter value: Data type not set.");
             }
 
             var type = TypeUtils.GetCorrespondingType(p.Parameter.DataType);
-            value = TypeUtils.TypeToUInt(p.Value, type);
+            uint value = TypeUtils.TypeToUInt(p.Value, type);
 
            
             var response = protocolManager.UssProtocol.ChangePWEArrayDWord(p.Parameter.ParameterNumber, p.Index, value);
 
-            object objResponse = null;
-            objResponse = TypeUtils.UIntToType(response, type);
+            object objResponse = TypeUtils.UIntToType(response, type);
 
             Log.DebugFormat("[USS] WriteParameter({0},{1}). Response: {2}.", p.Parameter.ParameterNumber, p.Index, objResponse);
         }

@@ -196,11 +196,9 @@ namespace ComDLL.Protocols.Rtp
             response = new Regex("^\"").Replace(response, string.Empty);
             response = new Regex("\"$").Replace(response, string.Empty);
 
-            Type type = typeof(T);
-            
             // The device sends decimal points, so the reply is converted with the invariant
             // culture whatever the thread culture is.
-            return (T)Convert.ChangeType((object)response, typeof(T), CultureInfo.InvariantCulture);
+            return (T)Convert.ChangeType(response, typeof(T), CultureInfo.InvariantCulture);
         }
 
         public object[] CallSpecialFunctionArray(string specialFunction, Type[] responseCompoundTypes, params object[] specialFunctionParameters)

@@ -80,7 +80,7 @@ namespace ComDLL.Protocols.Rtp
             // Ceiling division into 244-char fragments; e.g. a length of 500 gives 3 parts (244,
             // 244, 12). An empty command gives 0 parts and nothing is sent.
             int parts = (command.Length / 244) + ((command.Length % 244) > 0 ? 1 : 0);
-            bool last = (parts == 1) ? true : false;
+            bool last = parts == 1;
             
             // i is a byte, so a command over 255 fragments would wrap the counter and the loop
             // would never end.
@@ -210,7 +210,7 @@ namespace ComDLL.Protocols.Rtp
             UssTelegram telegram = new UssTelegram(this.UssAddress, data_to_send);
             telegram.SpecialFlags = UssAddressFlags.Special;
             // The reply is discarded.
-            UssTelegram reply = connection.SendTaskAndReceiveReply(telegram, true, false);
+            connection.SendTaskAndReceiveReply(telegram, true, false);
         }
 
         /// <summary>
