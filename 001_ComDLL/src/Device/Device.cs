@@ -279,7 +279,7 @@ namespace ComDLL.Device
                 // SR mode is recognised only when the first version field is exactly "300". It
                 // turns on optimised reading and the bulk description query in
                 // SmartReadAllParameterDescriptions.
-                IsSolSR = srFirmwareVersion[0] == 300.ToString();
+                IsSolSR = srFirmwareVersion[0] == DeviceConstants.SOLSR_FW_MAJOR.ToString();
 
                 generalFunctions.UseOptimizedReading = IsSolSR;
 

@@ -155,7 +155,7 @@ namespace ComDLL.Device
         public uint ReadParameterValue(ushort parameterNumber, byte index)
         {
             // Scratch PZD buffer of 12 bytes that is thrown away after the call.
-            byte[] emptyPZD = new byte[12];
+            byte[] emptyPZD = new byte[UssProtocol.PZD_LENGTH];
             return this.ReadParameterValue(parameterNumber, index, ref emptyPZD);
         }
         /// <summary>
@@ -179,7 +179,7 @@ namespace ComDLL.Device
         /// <returns>The written value which shouldbe then confirmed by other methods</returns>
         public uint WriteParameterValue(ushort parameterNumber, byte index, uint value, WriteTask writeTask = WriteTask.Write32Bit)
         {
-            byte[] emptyPZD = new byte[12];
+            byte[] emptyPZD = new byte[UssProtocol.PZD_LENGTH];
             return this.WriteParameterValue(parameterNumber, index, value, ref emptyPZD, writeTask);
         }
         /// <summary>

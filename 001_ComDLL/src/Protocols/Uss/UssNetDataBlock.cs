@@ -77,23 +77,23 @@ namespace ComDLL.Protocols.Uss
                 case TYPE1_OR_TYPE4_DATABLOCK_LENGTH:
                     if(hasPkw)
                     {
-                        blockPkw = new byte[8];
-                        blockPzd = new byte[4];
+                        blockPkw = new byte[PKW_LENGTH];
+                        blockPzd = new byte[TYPE_1_PZD_LENGTH];
                     }
                     else
                     {
-                        blockPzd = new byte[12];
+                        blockPzd = new byte[TYPE_4_PZD_LENGTH];
                     }
                     break;
                 case TYPE_2_DATABLOCK_LENGTH:
-                    blockPkw = new byte[8];
-                    blockPzd = new byte[12];
+                    blockPkw = new byte[PKW_LENGTH];
+                    blockPzd = new byte[TYPE_2_PZD_LENGTH];
                     break;
                 case TYPE_3_DATABLOCK_LENGTH:
-                    blockPzd = new byte[4];
+                    blockPzd = new byte[TYPE_3_PZD_LENGTH];
                     break;
                 case TYPE_5_DATABLOCK_LENGTH:
-                    blockPkw = new byte[8];
+                    blockPkw = new byte[PKW_LENGTH];
                     break;
             }
             
