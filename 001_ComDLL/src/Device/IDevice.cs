@@ -64,7 +64,7 @@ namespace ComDLL.Device
     }
 
     /// <summary>
-    /// Read-only identity data of a connected device. Reset appears alongside the cache file path.
+    /// Identity data of a connected device.
     /// </summary>
     public interface IDeviceProperties
     {
@@ -276,8 +276,8 @@ namespace ComDLL.Device
         void Reboot();
 
         /// <summary>
-        /// Each Register and Unregister method below returns a bool, presumably whether the
-        /// matching protocol instance was available to attach the handler.
+        /// Each Register and Unregister method below returns whether the matching protocol
+        /// instance was available to attach the handler.
         /// </summary>
         bool RegisterRtpCommandReceived(RtpProtocol.CommandReceivedEventHandler RtpProtocol_CommandReceived);
 

@@ -8,8 +8,8 @@ using System;
 namespace ComDLL.Device
 { 
     /// <summary>
-    /// Owns the connection and the RTP, USS and XModem protocols. UssAddress is nullable,
-    /// presumably null when USS is not used.
+    /// Owns the connection and the RTP, USS and XModem protocols. UssAddress is null when USS
+    /// is not used.
     /// </summary>
     public interface IProtocolManager
     {

@@ -23,8 +23,7 @@ namespace ComDLL.Device.DeviceParameters
     /// </summary>
     public enum Location{
 		/// <summary>
-		/// Location on the device: SR or LT. Only SR is mentioned elsewhere in this file, in the
-		/// S/R firmware read.
+		/// Location on the device: SR or LT.
 		/// </summary>
 		None = 0, 
 		SR = 1, 

@@ -57,7 +57,7 @@ namespace ComDLL.Device.GeneralFunctions
         bool SetPassword(ushort passwordPnu, uint password);
 
         /// <summary>
-        /// A switch that is only stored here; nothing shown here reads it.
+        /// Should the optimized reading of parameter be used.
         /// </summary>
         bool UseOptimizedReading { get; set; }
 
