@@ -19,11 +19,11 @@ namespace ComDLL.Tests
     using ComDLL.Util;
 
     /// <summary>
-    /// One test per job of the library (links, RTP and USS exchange, device, parameters, errors,
+    /// One test per feature of the library (links, RTP and USS exchange, device, parameters, errors,
     /// state, reboot, data logger, oscilloscope, link monitoring, SimpleDevice, XModem switch and
     /// helpers), each through the calls a program makes.
     /// </summary>
-    public class JobTests
+    public class FeatureTests
     {
         private const string FirstError = "{167776820,1733000000,\"Over, current\",3,1,-5,0,123456,7,0,1150}";
         private const string ErrorList = "{" + FirstError + ",{28036591,1733003600,\"Clock {ahead}\",4,2,12,1,-7,8,1,1151}}";
